@@ -150,10 +150,11 @@ namespace VtRemote.Common.Tests
             {
                 var (host, viewer) = await HandshakeAsync(p, new byte[16]);
                 Stream hs = p.host.GetStream(), vs = p.viewer.GetStream();
-                // The record is taken off the wire, one ciphertext bit is flipped, and it is sent on again.
+                // The record is taken off the wire, one IV bit is flipped, and it is sent on again. Without
+                // the tag check this would decrypt cleanly to another type byte.
                 await viewer.SendAsync((MsgType)1, new byte[] { 9 });
                 var rec = await NetUtil.ReadExactAsync(hs, 4 + 64, None);
-                rec[4 + 20] ^= 1;
+                rec[4] ^= 1;
                 await vs.WriteAsync(rec, 0, rec.Length);
                 await Assert.ThrowsAsync<CryptographicException>(() => host.ReceiveAsync());
 
