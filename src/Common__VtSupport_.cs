@@ -68,13 +68,13 @@ namespace VtRemote.Common
                     if (r.ReadString() != ViewerMagic) throw new InvalidDataException("프로토콜이 맞지 않습니다. 양쪽 프로그램 버전을 확인하세요.");
                     byte[] pubV = ReadBlob(r, 256);
                     string remoteName = r.ReadString();
-                    Keys e2h, h2e; byte[] auth;
+                    Keys v2h, h2v; byte[] auth;
                     // Both sides pass pubH then pubV in the same order, so the HKDF salt matches.
                     // Only otherPub differs, and here it is the viewer's key.
-                    Derive(ecdh, pubV, pubH, pubV, nonce, out e2h, out h2e, out auth);
+                    Derive(ecdh, pubV, pubH, pubV, nonce, out v2h, out h2v, out auth);
                     // The host sends with the host-to-viewer keys and receives with the
                     // viewer-to-host keys. The viewer below does the mirror image.
-                    return new PeerChannel(s, h2e, e2h, auth, remoteName, salt);
+                    return new PeerChannel(s, h2v, v2h, auth, remoteName, salt);
                 }
             }
             finally
@@ -103,9 +103,9 @@ namespace VtRemote.Common
                 {
                     byte[] pubV = ExportPub(ecdh);
                     await WritePlainAsync(s, Body.Make(w => { w.Write(ViewerMagic); w.Write(pubV.Length); w.Write(pubV); w.Write(viewerName); }), ct).ConfigureAwait(false);
-                    Keys e2h, h2e; byte[] auth;
-                    Derive(ecdh, pubH, pubH, pubV, nonce, out e2h, out h2e, out auth);
-                    return new PeerChannel(s, e2h, h2e, auth, hostName, salt);
+                    Keys v2h, h2v; byte[] auth;
+                    Derive(ecdh, pubH, pubH, pubV, nonce, out v2h, out h2v, out auth);
+                    return new PeerChannel(s, v2h, h2v, auth, hostName, salt);
                 }
             }
         }
