@@ -44,7 +44,7 @@ namespace VtRemote.Common.Tests
             return f;
         }
 
-        // ---------- J1: handshake ----------
+        // ---------- handshake ----------
 
         [Fact]
         public async Task Handshake_WithPinnedStaticKey_SharesNamesSaltAndKeys()
@@ -85,7 +85,7 @@ namespace VtRemote.Common.Tests
             }
         }
 
-        // ---------- J2: password proof ----------
+        // ---------- password proof ----------
 
         [Fact]
         public async Task Proof_WithRightPassword_IsAccepted()
@@ -118,7 +118,7 @@ namespace VtRemote.Common.Tests
             }
         }
 
-        // ---------- J3: encrypted records ----------
+        // ---------- encrypted records ----------
 
         [Fact]
         public async Task Records_ArriveInOrderBothWays()
@@ -163,7 +163,7 @@ namespace VtRemote.Common.Tests
             }
         }
 
-        // ---------- J4: relay frames ----------
+        // ---------- relay frames ----------
 
         [Fact]
         public async Task RelayFrames_RoundTripEveryField()
@@ -196,7 +196,7 @@ namespace VtRemote.Common.Tests
             }
         }
 
-        // ---------- J5: network helpers ----------
+        // ---------- network helpers ----------
 
         [Fact]
         public async Task ReadExact_GathersPiecesInLittleEndian()
@@ -230,7 +230,7 @@ namespace VtRemote.Common.Tests
             }
         }
 
-        // ---------- J6: byte and crypto helpers ----------
+        // ---------- byte and crypto helpers ----------
 
         [Fact]
         public void Body_And_Bytes_RoundTrip()
